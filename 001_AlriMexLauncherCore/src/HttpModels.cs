@@ -61,3 +61,33 @@ public sealed record LinkedUser(
     [property: JsonPropertyName("id")]   string Id,
     [property: JsonPropertyName("name")] string Name,
     [property: JsonPropertyName("nick")] string? Nick);
+
+/// <summary>
+/// Nick stays null until the player picks one, which is how the launcher knows to ask for it.
+/// Role is "admin" or "player".
+/// </summary>
+public sealed record ApiUser(
+    [property: JsonPropertyName("id")]     string  Id,
+    [property: JsonPropertyName("name")]   string  Name,
+    [property: JsonPropertyName("avatar")] string  Avatar,
+    [property: JsonPropertyName("role")]   string  Role,
+    [property: JsonPropertyName("nick")]   string? Nick);
+
+public sealed record MeResult(
+    [property: JsonPropertyName("user")] ApiUser User);
+
+/// <summary>
+/// ExpiresIn is in seconds; ApiClient stores the session from it before the caller sees the user.
+/// </summary>
+public sealed record LoginResult(
+    [property: JsonPropertyName("accessToken")]  string  AccessToken,
+    [property: JsonPropertyName("expiresIn")]    int     ExpiresIn,
+    [property: JsonPropertyName("refreshToken")] string  RefreshToken,
+    [property: JsonPropertyName("user")]         ApiUser User);
+
+/// <summary>
+/// Sent as "ban" inside a "banned" error. A null ExpiresAt (epoch ms) means the ban is permanent.
+/// </summary>
+public sealed record BanInfo(
+    [property: JsonPropertyName("reason")]    string Reason,
+    [property: JsonPropertyName("expiresAt")] long?  ExpiresAt);

@@ -110,7 +110,6 @@ public sealed class ServerConfig
                 config.Region ??= "";
                 config.Flag ??= "--";
                 config.Motd ??= "";
-                config.Rules.Walls = !config.Rules.Rules;
                 return config;
             }
         }
