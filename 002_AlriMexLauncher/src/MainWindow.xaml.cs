@@ -82,10 +82,10 @@ public partial class MainWindow : Window
         {
             switch (vm.OnPlay)
             {
-                case Core.OnPlayAction.Stay: break;
-                case Core.OnPlayAction.Tray: HideToTray(); break;
+                case Core.OnPlayAction.Keep: break;
+                case Core.OnPlayAction.Minimize: HideToTray(); break;
                 // Goes through Close, so OnClosing still asks first if a server runs.
-                case Core.OnPlayAction.Exit: Close(); break;
+                case Core.OnPlayAction.Close: Close(); break;
             }
         }
         // Game window found → come back from the tray so the user can sign in.
