@@ -50,7 +50,8 @@ public sealed partial class MainViewModel : ObservableObject
         InitServer();
     }
 
-    private AsyncCommand Command(Func<object?, Task> run) => new(run, null, Fail);
+    /// <summary>An action clears the last failure before it runs, and any failure of its own goes to Fail.</summary>
+    private AsyncCommand Command(Func<object?, Task> run) => new(parameter => { Error = null; return run(parameter); }, null, Fail);
 
     // ---- what MainWindow needs --------------------------------------------------------------
 
