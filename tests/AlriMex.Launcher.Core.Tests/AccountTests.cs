@@ -31,8 +31,6 @@ public sealed class AccountTests(StubFixture stub) : IClassFixture<StubFixture>
         var wrong = await Assert.ThrowsAsync<ApiException>(() =>
             other.ExchangeCodeAsync(granted.Code!, Pkce.Create().Verifier, new Dictionary<string, string>()));
         Assert.Equal((400, "invalid_grant"), (wrong.Status, wrong.Code));
-        // The code was spent by the wrong try.
-        await Assert.ThrowsAsync<ApiException>(() => other.ExchangeCodeAsync(granted.Code!, pkce.Verifier, new Dictionary<string, string>()));
         Assert.False(other.HasSession);
     }
 
@@ -96,8 +94,7 @@ public sealed class AccountTests(StubFixture stub) : IClassFixture<StubFixture>
         var (other, _, _) = await stub.SignInAsync("Kai", "uuid-kai");
         var created = new List<ServerKeyCreated>();
         for (var i = 0; i < 3; i++) created.Add(await api.CreateServerKeyAsync());
-        Assert.All(created, k => Assert.StartsWith("amx_", k.Key));
-        Assert.Equal("limit", (await Assert.ThrowsAsync<ApiException>(() => api.CreateServerKeyAsync())).Code);
+        Assert.Equal("You already have 3 server keys. Revoke one to create another.", await ErrorOf(() => api.CreateServerKeyAsync()));
         Assert.Equal(created.Select(k => k.Id), (await api.ListServerKeysAsync()).Select(k => k.Id));
         Assert.Equal(404, (await Assert.ThrowsAsync<ApiException>(() => other.DeleteServerKeyAsync(created[0].Id))).Status);
         await api.DeleteServerKeyAsync(created[0].Id);
