@@ -31,11 +31,10 @@ public sealed class RulesTests : IDisposable
     public void ServerConfigRoundTripKeepsWallsAndStripsKeyOnRequest()
     {
         var path = Path.Combine(dir, "Server", "server.json");
-        var config = new ServerConfig { Name = "Loop", ServerKey = "secret", Rules = new ServerRules { Walls = true, Rules = false } };
+        var config = new ServerConfig { Name = "Loop", ServerKey = "secret", Rules = new ServerRules { Walls = true, Rules = true, Ball = "STARS" } };
         config.Save(path, includeKey: false);
         var loaded = ServerConfig.Load(path);
-        Assert.True(loaded.Rules.Walls);
-        Assert.False(loaded.Rules.Rules);
+        Assert.Equal((true, true, "STARS"), (loaded.Rules.Walls, loaded.Rules.Rules, loaded.Rules.Ball));
         Assert.Equal("Loop", loaded.Name);
         Assert.Null(loaded.ServerKey);
         Assert.Equal("secret", config.ServerKey);
