@@ -200,7 +200,12 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
         }
         if (Page == "loading") Page = "offline";
-        Error = e is ManifestException or InvalidDataException ? e.Message : ErrorText.For(e);
+        Error = e switch
+        {
+            ManifestException => e.Message,
+            InvalidDataException => T["install_damaged"],
+            _ => ErrorText.For(e),
+        };
     }
 
     // ---- J2 sign in -------------------------------------------------------------------------
@@ -352,11 +357,14 @@ public sealed partial class MainViewModel : ObservableObject
         settings.StartWithWindows = StartWithWindows;
         settings.OnPlay = OnPlayChoice;
         settings.HideStadium = HideStadium;
+        // Another folder holds its own installed version, or none.
+        if (settings.InstallDir != InstallDir.Trim()) settings.InstalledVersion = InstallState.Load(InstallDir.Trim()).Version;
         settings.InstallDir = InstallDir.Trim();
         settings.Save(services!.SettingsPath);
         Startup.Apply(settings.StartWithWindows);
         Modal = null;
         Raise(nameof(OnPlay));
+        RaiseHome();
     }
 
     private void Browse()
