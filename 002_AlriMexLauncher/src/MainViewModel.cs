@@ -259,13 +259,16 @@ public sealed partial class MainViewModel : ObservableObject
         Page = "home";
         try
         {
-            manifest = GameManifest.Parse(await services!.Http.GetStringAsync(new Uri(services.DownloadBase, "manifest.json")));
+            manifest = await FetchManifestAsync();
         }
         catch (Exception e) when (e is HttpRequestException or ManifestException) { Fail(e); }
         RaiseHome();
         release = await new SelfUpdater(services!.Http, Convert.FromBase64String(AppInfo.UpdatePublicKey)).CheckAsync(AppInfo.Version);
         Raise(nameof(UpdateText));
     }
+
+    private async Task<GameManifest> FetchManifestAsync()
+        => GameManifest.Parse(await services!.Http.GetStringAsync(new Uri(services.DownloadBase, "manifest.json")));
 
     private void RaiseHome()
     {
@@ -280,7 +283,7 @@ public sealed partial class MainViewModel : ObservableObject
     private async Task InstallAsync(bool fullVerify)
     {
         var s = services!;
-        manifest ??= GameManifest.Parse(await s.Http.GetStringAsync(new Uri(s.DownloadBase, "manifest.json")));
+        manifest ??= await FetchManifestAsync();
         installCts = new CancellationTokenSource();
         gate = new PauseGate();
         Paused = false;

@@ -95,8 +95,7 @@ namespace AlriMex.Stubs.ApiServer
 
             app.MapPut("/me/nick", (HttpContext ctx, NickRequest body) => Authed(ctx, state, user =>
             {
-                if (state.NickError(user, body.Nick) is { } code)
-                    return code == "nick_invalid" ? Error(400, code, new { reason = "format" }) : Error(409, code);
+                if (state.NickError(user, body.Nick) is { } code) return NickRefused(code);
                 if (user.NickAvailableAt > StubState.Now)
                     return Error(429, "nick_cooldown", new { availableAt = user.NickAvailableAt });
                 // The first choice is free; every change after it starts the cooldown.
@@ -172,8 +171,7 @@ namespace AlriMex.Stubs.ApiServer
             {
                 if (string.IsNullOrWhiteSpace(body.Reason)) return Error(400, "invalid_request");
                 if (state.User(id) is not { } user) return Error(404, "not_found");
-                if (state.NickError(user, body.Nick) is { } code)
-                    return code == "nick_invalid" ? Error(400, code, new { reason = "format" }) : Error(409, code);
+                if (state.NickError(user, body.Nick) is { } code) return NickRefused(code);
                 state.Record(admin, "force_nick", id, $"{user.Nick} -> {body.Nick}: {body.Reason}");
                 user.Nick = body.Nick;
                 user.NickChangedAt = StubState.Now;
@@ -232,6 +230,9 @@ namespace AlriMex.Stubs.ApiServer
                     body[p.Name] = p.Value;
             return Json(body, status);
         }
+
+        private static IResult NickRefused(string code)
+            => code == "nick_invalid" ? Error(400, code, new { reason = "format" }) : Error(409, code);
 
         private static IResult Banned(BanRecord ban) => Error(403, "banned", new { ban = new BanInfo(ban.Reason, ban.ExpiresAt) });
 
