@@ -48,8 +48,8 @@ public sealed partial class MainViewModel
     public List<ServerKeyRow> ServerKeys { get => serverKeys; set => Set(ref serverKeys, value); }
     private string serverState = "";
     public string ServerState { get => serverState; set => Set(ref serverState, value); }
-    private string serverLog = "";
-    public string ServerLogText { get => serverLog; set => Set(ref serverLog, value); }
+    private string serverLogText = "";
+    public string ServerLogText { get => serverLogText; set => Set(ref serverLogText, value); }
 
     public AsyncCommand ServerCmd { get; private set; } = null!;
     public RelayCommand CloseServerCmd { get; private set; } = null!;

@@ -219,7 +219,6 @@ public sealed partial class MainViewModel : ObservableObject
         var api = services!.Api;
         var pkce = Pkce.Create();
         using var receiver = new LoopbackReceiver();
-        Error = null;
         Status = T["login_waiting"];
         try
         {
