@@ -32,7 +32,8 @@ public sealed class App : Application
         app.MainWindow = window;
         if (args.Contains("--minimized")) window.HideToTray();
         else window.Show();
-        _ = vm.StartAsync();
+        // Started by the dispatcher, so the start runs on the UI thread and its failures reach Fail.
+        app.Startup += (_, _) => vm.RetryCmd.Execute(null);
         app.Run();
     }
 }

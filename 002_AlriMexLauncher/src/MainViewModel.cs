@@ -76,7 +76,6 @@ public sealed partial class MainViewModel : ObservableObject
     public string WebUrl => AppInfo.WebUrl;
     public string? DiscordInvite => settings.DiscordInvite;
     public string ContactMail => AppInfo.ContactMail;
-    public string LauncherVersion => AppInfo.Version;
 
     private ApiUser? user;
     public ApiUser? User
@@ -200,12 +199,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return;
         }
         if (Page == "loading") Page = "offline";
-        Error = e switch
-        {
-            ManifestException => e.Message,
-            InvalidDataException => T["install_damaged"],
-            _ => ErrorText.For(e),
-        };
+        Error = ErrorText.For(e);
     }
 
     // ---- J2 sign in -------------------------------------------------------------------------
@@ -292,7 +286,6 @@ public sealed partial class MainViewModel : ObservableObject
         {
             var plan = await s.Installer.PlanAsync(manifest, settings.InstallDir, fullVerify,
                 new Progress<(int done, int total)>(p => Status = string.Format(T["install_checking"], p.done, p.total)), installCts.Token);
-            Status = null;
             await s.Installer.InstallAsync(manifest, settings.InstallDir, plan, s.DownloadBase.ToString(),
                 new Progress<InstallProgress>(ShowProgress), gate, new Throttle(() => settings.BandwidthLimitKBps), installCts.Token);
             settings.InstalledVersion = manifest.Version;
@@ -307,8 +300,10 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
+    /// <summary>The plan's last "Checking files" report can land after the download began; the download's progress replaces it.</summary>
     private void ShowProgress(InstallProgress p)
     {
+        Status = null;
         Progress = p.Fraction;
         ProgressText = $"{p.BytesDone / 1048576.0:0.0} / {p.BytesTotal / 1048576.0:0.0} MB · {p.FilesDone}/{p.FilesTotal}";
         SpeedText = $"{p.SpeedBytesPerSecond / 1048576.0:0.0} MB/s";
@@ -365,7 +360,6 @@ public sealed partial class MainViewModel : ObservableObject
         settings.Save(services!.SettingsPath);
         Startup.Apply(settings.StartWithWindows);
         Modal = null;
-        Raise(nameof(OnPlay));
         RaiseHome();
     }
 

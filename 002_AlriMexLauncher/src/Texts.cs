@@ -41,7 +41,6 @@ public static class Texts
         ["install_pause"] = "Pause",
         ["install_resume"] = "Resume",
         ["install_cancel"] = "Cancel",
-        ["install_damaged"] = "A downloaded file was damaged and has been removed. Try again.",
         ["install_cancelled"] = "The download was cancelled. It resumes where it stopped.",
         ["update_available"] = "Launcher {0} is available.",
         ["update_now"] = "Update now",
