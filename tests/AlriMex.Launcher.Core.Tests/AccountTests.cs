@@ -85,6 +85,13 @@ public sealed class AccountTests(StubFixture stub) : IClassFixture<StubFixture>
         var ticket = await api.RequestTicketAsync(hwid);
         Assert.NotEmpty(ticket.Ticket);
         Assert.True(ticket.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+
+        // The game stand-in in its folder is started with the ticket and, with HideStadium on, -nostadium;
+        // Linux's /proc shows the arguments that the process got.
+        using var game = GameProcess.Start(AppContext.BaseDirectory, OperatingSystem.IsWindows() ? "AlriMex.exe" : "AlriMex",
+            ticket.Ticket, new LauncherSettings { HideStadium = true });
+        try { Assert.Equal(["-launchTicket", ticket.Ticket, "-nostadium"], File.ReadAllText($"/proc/{game.Id}/cmdline").Split('\0')[1..^1]); }
+        finally { game.Kill(); }
     }
 
     [Fact]
@@ -138,6 +145,10 @@ public sealed class AccountTests(StubFixture stub) : IClassFixture<StubFixture>
         Assert.Equal("Shared PC", (await boss.AdminExceptionsAsync()).Exceptions.Single().Note);
         Assert.Equal(["exception_remove", "exception_add", "exception_add", "force_nick"],
             (await boss.AdminAuditAsync()).Entries.Take(4).Select(e => e.Action));
+
+        // A ban for good (no hours) reaches the player with no end.
+        await boss.AdminBanUserAsync(eveId, "Again", null);
+        Assert.Null((await Assert.ThrowsAsync<ApiException>(() => eve.MeAsync())).Ban!.ExpiresAt);
     }
 
     private static async Task<string> ErrorOf(Func<Task> call)

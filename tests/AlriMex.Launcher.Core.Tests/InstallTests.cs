@@ -8,17 +8,28 @@ namespace AlriMex.Launcher.Core.Tests;
 /// <summary>The file jobs (J4, J9, J17) against the stand-in server's folders and the game stand-in.</summary>
 public sealed class InstallTests(StubFixture stub) : IClassFixture<StubFixture>
 {
-    private sealed class Recorder<T>(List<T> seen) : IProgress<T>
+    /// <summary>Reports on the download's own thread, so a test acts between two chunks.</summary>
+    private sealed class Reporter<T>(Action<T> report) : IProgress<T>
     {
-        public void Report(T value) => seen.Add(value);
+        public void Report(T value) => report(value);
+    }
+
+    /// <summary>A download store that answers every request with the one file at this address.</summary>
+    private sealed class OneFile(Uri address) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.RequestUri = address;
+            return base.SendAsync(request, ct);
+        }
     }
 
     [Fact]
-    public async Task J4InstallsUpdatesRemovesResumesAndRefusesCorruption()
+    public async Task J4InstallsUpdatesRemovesPausesResumesAndRefusesCorruption()
     {
         File.WriteAllText(Path.Combine(stub.GameDir, "AlriMex.exe"), "game v1");
         Directory.CreateDirectory(Path.Combine(stub.GameDir, "Data"));
-        File.WriteAllBytes(Path.Combine(stub.GameDir, "Data", "level.pak"), Enumerable.Range(0, 300_000).Select(i => (byte)(i * 7)).ToArray());
+        File.WriteAllBytes(Path.Combine(stub.GameDir, "Data", "level.pak"), Enumerable.Range(0, 300_000).Select(_ => (byte)Random.Shared.Next()).ToArray());
         File.WriteAllText(Path.Combine(stub.GameDir, "old.txt"), "to be dropped");
         var installDir = Path.Combine(stub.Root, "Game");
         var installer = new GameInstaller(new HttpClient());
@@ -30,7 +41,7 @@ public sealed class InstallTests(StubFixture stub) : IClassFixture<StubFixture>
             return (manifest, await installer.PlanAsync(manifest, installDir, verify, null, CancellationToken.None));
         }
         async Task Install(GameManifest manifest, InstallPlan plan, List<InstallProgress>? seen = null)
-            => await installer.InstallAsync(manifest, installDir, plan, downloadBase, seen is null ? null : new Recorder<InstallProgress>(seen),
+            => await installer.InstallAsync(manifest, installDir, plan, downloadBase, seen is null ? null : new Reporter<InstallProgress>(seen.Add),
                 new PauseGate(), new Throttle(() => 0), CancellationToken.None);
 
         var (first, plan) = await Plan();
@@ -53,23 +64,41 @@ public sealed class InstallTests(StubFixture stub) : IClassFixture<StubFixture>
         Assert.Equal("game v2", File.ReadAllText(Path.Combine(installDir, "AlriMex.exe")));
         Assert.False(File.Exists(Path.Combine(installDir, "old.txt")));
 
-        // Verify after damage: half of the packed file is already in .part, so only the rest is fetched.
+        // Verify after damage. A pause after the first bytes holds the download until Resume; a cancel
+        // at the next bytes keeps the .part, and the next install fetches only the rest.
         File.WriteAllText(Path.Combine(installDir, "Data", "level.pak"), "damaged");
         var (third, repair) = await Plan(verify: true);
         var pak = repair.Download.Single();
-        var packed = await http.GetByteArrayAsync($"dl/files/{pak.Sha256}.zst");
         var part = Path.Combine(installDir, GameInstaller.StagingFolder, pak.Sha256 + ".zst.part");
-        File.WriteAllBytes(part, packed[..(packed.Length / 2)]);
+        var (gate, cts, chunks) = (new PauseGate(), new CancellationTokenSource(), 0);
+        var interrupted = installer.InstallAsync(third, installDir, repair, downloadBase, new Reporter<InstallProgress>(p =>
+        {
+            if (p.BytesDone > 0 && chunks++ == 0) gate.Pause();
+            else if (p.BytesDone > 0) cts.Cancel();
+        }), gate, new Throttle(() => 0), cts.Token);
+        await Task.WhenAny(interrupted, Task.Delay(1000));
+        Assert.False(interrupted.IsCompleted);
+        gate.Resume();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => interrupted);
+        var kept = new FileInfo(part).Length;
         seen.Clear();
         await Install(third, repair, seen);
-        Assert.Equal(packed.Length / 2, seen[0].BytesDone);
+        Assert.Equal(kept, seen[0].BytesDone);
         Assert.Equal(File.ReadAllBytes(Path.Combine(stub.GameDir, "Data", "level.pak")), File.ReadAllBytes(Path.Combine(installDir, "Data", "level.pak")));
 
         // A complete .part that is not the archive is refused and dropped, and nothing is written.
         File.WriteAllText(Path.Combine(installDir, "Data", "level.pak"), "damaged again");
         var (fourth, broken) = await Plan(verify: true);
-        File.WriteAllBytes(part, new byte[packed.Length]);
+        File.WriteAllBytes(part, new byte[pak.DownloadSize]);
         Assert.Equal("zstd", (await Assert.ThrowsAsync<InvalidDataException>(() => Install(fourth, broken))).Message);
+        Assert.False(File.Exists(part));
+        Assert.Equal("damaged again", File.ReadAllText(Path.Combine(installDir, "Data", "level.pak")));
+
+        // So is a served archive that unpacks to other bytes than the manifest's hash.
+        var other = new Uri(stub.BaseAddress, $"dl/files/{second.Files.Single(f => f.Path == "AlriMex.exe").Sha256}.zst");
+        var served = new GameInstaller(new HttpClient(new OneFile(other)));
+        Assert.Equal("hash", (await Assert.ThrowsAsync<InvalidDataException>(() => served.InstallAsync(fourth, installDir, broken, downloadBase,
+            null, new PauseGate(), new Throttle(() => 0), CancellationToken.None))).Message);
         Assert.False(File.Exists(part));
         Assert.Equal("damaged again", File.ReadAllText(Path.Combine(installDir, "Data", "level.pak")));
     }
