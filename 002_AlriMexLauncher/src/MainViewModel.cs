@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO;
 using System.Net.Http;
 using System.Windows;
 using System.Windows.Media;
