@@ -145,7 +145,7 @@ public sealed class GameInstaller(HttpClient http)
         var part = Path.Combine(staging, file.Sha256 + ".zst.part");
         var length = File.Exists(part) ? new FileInfo(part).Length : 0;
         var expected = file.CompressedSize;
-        // With a known compressed size, a complete .part skips the network.
+        // With a known compressed size, a complete .part skips the network; its bytes still count.
         if (expected is null || length < expected.Value)
         {
             using var request = new HttpRequestMessage(HttpMethod.Get,
@@ -176,6 +176,7 @@ public sealed class GameInstaller(HttpClient http)
                 await throttle.WaitAsync(read, ct);
             }
         }
+        else onBytes(length);
 
         // Decompress and hash. A corrupt .zst deletes the .part; the next launcher run starts
         // the file over from scratch.
