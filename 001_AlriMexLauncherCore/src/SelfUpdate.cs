@@ -107,9 +107,9 @@ public sealed class SelfUpdater
                 progress?.Report((double)total / release.Size);
             }
         }
-        // Length and hash must both match the signed values. On a mismatch the partial file is
-        // deleted so it cannot be swapped in.
-        if (total != release.Size || Convert.ToHexStringLower(sha.GetHashAndReset()) != release.Sha256)
+        // Length and hash must both match the signed values, the hash in either case as IsSha256
+        // takes it. On a mismatch the partial file is deleted so it cannot be swapped in.
+        if (total != release.Size || !string.Equals(Convert.ToHexStringLower(sha.GetHashAndReset()), release.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             File.Delete(target);
             throw new InvalidDataException("hash");
