@@ -71,6 +71,8 @@ public sealed record InstalledFile(long Size, string Sha256, long MTimeTicks);
 public sealed class InstallState
 {
     public string? Version { get; set; }
+    /// <summary>Populated on load, not replaced, so the keys keep their case-insensitive comparer.</summary>
+    [System.Text.Json.Serialization.JsonObjectCreationHandling(System.Text.Json.Serialization.JsonObjectCreationHandling.Populate)]
     public Dictionary<string, InstalledFile> Files { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 
     public static InstallState Load(string dir)
