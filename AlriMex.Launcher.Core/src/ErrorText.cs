@@ -31,7 +31,7 @@ public static class ErrorText
             ? "You can change it again on " + CooldownDate(availableAt) + "."
             : "You cannot change your nick yet.",
         "nick_required" => "Pick a nick to play.",
-        "account_limit" => a.Message2 ?? "The maximum number of accounts from this connection has been reached.",
+        "account_limit" => a.ServerMessage ?? "The maximum number of accounts from this connection has been reached.",
         "banned" => "Your account is suspended.",
         "hwid_required" => "We could not read your hardware. Try running the launcher again.",
         "forbidden" => "You do not have permission to do that.",

@@ -40,7 +40,7 @@ namespace AlriMex.Launcher.Core
             }
         }
 
-        public string? Message2
+        public string? ServerMessage
         {
             get
             {
