@@ -60,7 +60,7 @@ public sealed class SelfUpdater
     {
         // Cheap shape checks run before the signature. The name check also keeps File usable as a
         // URL segment.
-        if (!ManifestFileName(release.File) || !GameManifest.IsSha256(release.Sha256) || release.Size <= 0) return false;
+        if (!IsReleaseFileName(release.File) || !GameManifest.IsSha256(release.Sha256) || release.Size <= 0) return false;
         try
         {
             return Ed25519.Verify(publicKey, Encoding.UTF8.GetBytes(release.SignedText()),
@@ -76,7 +76,7 @@ public sealed class SelfUpdater
     /// Only letters, digits, '-' and '.' are allowed, so no slash, backslash or query character can
     /// reach the URL or the local name.
     /// </summary>
-    private static bool ManifestFileName(string name)
+    private static bool IsReleaseFileName(string name)
         => name.StartsWith("AlriMexLauncher-", StringComparison.Ordinal)
             && name.EndsWith(".exe", StringComparison.Ordinal)
             && name.All(c => char.IsAsciiLetterOrDigit(c) || c is '-' or '.');
