@@ -94,7 +94,7 @@ public sealed class WindowsHwidSource : IHwidSource
             // This returns on the first drive found, even when its serial is null. A partition
             // with no drive moves on to the next.
             foreach (ManagementBaseObject drive in drives.Get())
-                return ((ManagementObject)drive)["SerialNumber"]?.ToString()?.Trim();
+                return drive["SerialNumber"]?.ToString()?.Trim();
         }
         return null;
     }
