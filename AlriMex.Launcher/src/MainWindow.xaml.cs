@@ -44,8 +44,7 @@ public partial class MainWindow : Window
         SourceInitialized += (_, _) =>
         {
             int on = 2; // DWMWA_WINDOW_CORNER_PREFERENCE = 33, ROUND
-            // Size 4 is the byte size of the int passed by reference.
-            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 33, ref on, 4);
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 33, ref on, sizeof(int));
         };
         Closing += OnClosing;
         Closed += (_, _) =>
