@@ -13,7 +13,7 @@ public sealed class ServerConfig
     public string Password { get; set; } = "";
     public int MaxPlayers { get; set; } = 12;
     public string Region { get; set; } = "";
-    public string Flag { get; set; } = "--";
+    public string Flag { get; set; } = Countries.None;
     public int Port { get; set; } = DefaultPort;
     public string? ServerKey { get; set; }
     public List<string> Admins { get; set; } = [];
@@ -108,7 +108,7 @@ public sealed class ServerConfig
                 config.Name ??= "";
                 config.Password ??= "";
                 config.Region ??= "";
-                config.Flag ??= "--";
+                config.Flag ??= Countries.None;
                 config.Motd ??= "";
                 return config;
             }
