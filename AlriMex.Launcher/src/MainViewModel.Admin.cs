@@ -3,7 +3,7 @@ using AlriMex.Launcher.Core;
 namespace AlriMex.Launcher;
 
 /// <summary>
-/// The admin panel (J11–J13), opened from the title bar by an account whose role is admin. Each
+/// The admin panel, opened from the title bar by an account whose role is admin. Each
 /// action reloads what it changed from the server, so the panel never shows a guess.
 /// </summary>
 public sealed partial class MainViewModel

@@ -6,7 +6,7 @@ using AlriMex.Launcher.Core;
 namespace AlriMex.Launcher;
 
 /// <summary>
-/// The dedicated server panel (J14–J17). The config, log and status files live in
+/// The dedicated server panel. The config, log and status files live in
 /// AppServices.ServerDir; the server is the game itself, started with a ticket, and its status
 /// and log are read back from those files only while the window is active.
 /// </summary>

@@ -156,7 +156,7 @@ public sealed partial class MainViewModel : ObservableObject
     public AsyncCommand SelfUpdateCmd { get; }
     public RelayCommand OpenUrlCmd { get; }
 
-    // ---- J1 start ---------------------------------------------------------------------------
+    // ---- start ------------------------------------------------------------------------------
 
     /// <summary>Servers first; then a stored session loads /me, and without one the player signs in.</summary>
     public async Task StartAsync()
@@ -201,7 +201,7 @@ public sealed partial class MainViewModel : ObservableObject
         Error = ErrorText.For(e);
     }
 
-    // ---- J2 sign in -------------------------------------------------------------------------
+    // ---- sign in ----------------------------------------------------------------------------
 
     /// <summary>
     /// The browser goes to the sign-in page; its answer comes back to a loopback port. A Cancel
@@ -234,7 +234,7 @@ public sealed partial class MainViewModel : ObservableObject
         Avatar = await Images.FromUrlAsync(services!.Http, signedIn.Avatar, 64);
     }
 
-    // ---- J3 nick ----------------------------------------------------------------------------
+    // ---- nick -------------------------------------------------------------------------------
 
     private async Task SaveNickAsync()
     {
@@ -243,7 +243,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (first) await LoadHomeAsync(); else Page = "home";
     }
 
-    // ---- J4 install / update / verify, J9 self-update offer ----------------------------------
+    // ---- install / update / verify, self-update offer ----------------------------------------
 
     /// <summary>The manifest gives the available version; a newer signed launcher is offered beside it.</summary>
     private async Task LoadHomeAsync()
@@ -317,7 +317,7 @@ public sealed partial class MainViewModel : ObservableObject
         Paused = gate.IsPaused;
     }
 
-    // ---- J5 play ----------------------------------------------------------------------------
+    // ---- play -------------------------------------------------------------------------------
 
     /// <summary>The ticket comes first; the game gets it with the settings' arguments and is watched until it exits.</summary>
     private async Task PlayAsync()
@@ -335,7 +335,7 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    // ---- J6 settings ------------------------------------------------------------------------
+    // ---- settings ---------------------------------------------------------------------------
 
     private void OpenSettings()
     {
@@ -368,7 +368,7 @@ public sealed partial class MainViewModel : ObservableObject
         if (dialog.ShowDialog() == true) InstallDir = dialog.FolderName;
     }
 
-    // ---- J8 sign out, J9 self-update --------------------------------------------------------
+    // ---- sign out, self-update --------------------------------------------------------------
 
     private async Task SignOutAsync()
     {
@@ -402,7 +402,7 @@ public sealed partial class MainViewModel : ObservableObject
         Application.Current.Shutdown();
     }
 
-    // ---- J18 screenshots --------------------------------------------------------------------
+    // ---- screenshots ------------------------------------------------------------------------
 
     /// <summary>A view model in the state of one view, with no services and no network.</summary>
     public static MainViewModel Demo(string view)
