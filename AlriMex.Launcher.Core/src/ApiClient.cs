@@ -55,8 +55,8 @@ public sealed class ApiClient
     public async Task<LoginResult> ExchangeCodeAsync(
         string code, string verifier, IReadOnlyDictionary<string, string> hwid, CancellationToken ct = default)
     {
-        var body = new { code, code_verifier = verifier, hwid };
-        var result = await SendAsync<LoginResult>(HttpMethod.Post, "/auth/token", body, auth: false, ct);
+        var result = await SendAsync<LoginResult>(
+            HttpMethod.Post, "/auth/token", new { code, code_verifier = verifier, hwid }, auth: false, ct);
         // The session is saved before returning, so the next authenticated call can use it at
         // once.
         Store(result.AccessToken, result.ExpiresIn, result.RefreshToken);

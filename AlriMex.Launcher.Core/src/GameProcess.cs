@@ -14,8 +14,7 @@ public static class GameProcess
     public static Process Start(string installDir, string exe, string ticket, LauncherSettings settings)
     {
         // The game starts with the install folder as its working directory, not the launcher's.
-        var path = GameInstaller.Resolve(installDir, exe);
-        var startInfo = new ProcessStartInfo(path)
+        var startInfo = new ProcessStartInfo(GameInstaller.Resolve(installDir, exe))
         {
             WorkingDirectory = installDir,
             UseShellExecute = false
