@@ -43,8 +43,8 @@ public partial class MainWindow : Window
 
         SourceInitialized += (_, _) =>
         {
-            int on = 2; // DWMWA_WINDOW_CORNER_PREFERENCE = 33, ROUND
-            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 33, ref on, sizeof(int));
+            int round = 2; // DWMWA_WINDOW_CORNER_PREFERENCE = 33, ROUND
+            DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 33, ref round, sizeof(int));
         };
         Closing += OnClosing;
         Closed += (_, _) =>
